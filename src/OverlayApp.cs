@@ -38,7 +38,7 @@ public sealed class OverlayApp {
     readonly CancellationTokenSource lifetime = new CancellationTokenSource();
     readonly bool testing;
     public string LastOcrLanguage { get; private set; }
-    bool busy, closed; int revision; string ocrFallback;
+    bool busy, closed, settingsReset; int revision; string ocrFallback;
     static readonly string[] Codes = { "tr", "en", "de", "es", "it", "pt" };
     static readonly string[] Names = { "Türkçe", "English", "Deutsch", "Español", "Italiano", "Português" };
 
@@ -90,7 +90,7 @@ public sealed class OverlayApp {
         // boxes nor bump the revision.
         if (!testing) LoadSettings();
         // Runs after loading so the texts match the saved app language.
-        UpdateLanguage();
+        UpdateLanguage(); if (settingsReset) Status("SettingsReset");
         U<FrameworkElement>("TitleBar").MouseLeftButtonDown += (s, e) => {
             // Walks up from the clicked element to the title bar. A press on any button inside it
             // must not start a drag.
@@ -382,7 +382,7 @@ public sealed class OverlayApp {
             // Unknown or null codes fall back to the given default.
             Select("AppLanguage", settings.AppLanguage, "tr"); Select("ImageSource", settings.ImageSource, "en"); Select("ImageTarget", settings.ImageTarget, "tr");
             Select("TextSource", settings.TextSource, "tr"); Select("TextTarget", settings.TextTarget, "en");
-        } catch { Status("SettingsReset"); }
+        } catch { settingsReset = true; }
     }
     void SaveSettings() {
         try {
