@@ -45,9 +45,9 @@ public sealed class OverlayApp {
     /// <summary>
     /// Throws for names not registered in the constructor or for a different control type.
     /// </summary>
-    T U<T>(string name) where T : FrameworkElement { return (T)ui[name]; }
-    ComboBox Picker(string name) { return U<ComboBox>(name); }
-    TextBox Box(string name) { return U<TextBox>(name); }
+    T Element<T>(string name) where T : FrameworkElement { return (T)ui[name]; }
+    ComboBox Picker(string name) { return Element<ComboBox>(name); }
+    TextBox Box(string name) { return Element<TextBox>(name); }
     string Code(string name) { var item = Picker(name).SelectedItem as LanguageOption; return item == null ? null : item.Code; }
     string Text(string key, params object[] args) {
         // Uses Turkish when no app language is selected. A missing key throws.
@@ -57,7 +57,7 @@ public sealed class OverlayApp {
     /// <summary>
     /// After close, status updates are ignored.
     /// </summary>
-    void Status(string key, params object[] args) { if (!closed) U<TextBlock>("Status").Text = Text(key, args); }
+    void Status(string key, params object[] args) { if (!closed) Element<TextBlock>("Status").Text = Text(key, args); }
     static string Resource(string name) {
         using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
         using (StreamReader reader = new StreamReader(stream, Encoding.UTF8)) return reader.ReadToEnd();
@@ -91,7 +91,7 @@ public sealed class OverlayApp {
         if (!testing) LoadSettings();
         // Runs after loading so the texts match the saved app language.
         UpdateLanguage(); if (settingsReset) Status("SettingsReset");
-        U<FrameworkElement>("TitleBar").MouseLeftButtonDown += (s, e) => {
+        Element<FrameworkElement>("TitleBar").MouseLeftButtonDown += (s, e) => {
             // Walks up from the clicked element to the title bar. A press on any button inside it
             // must not start a drag.
             for (var hit = e.OriginalSource as DependencyObject;
@@ -102,17 +102,17 @@ public sealed class OverlayApp {
             // DragMove throws unless the left button is down.
             if (e.ButtonState == MouseButtonState.Pressed) window.DragMove();
         };
-        U<Button>("Close").Click += delegate { window.Close(); };
-        U<Button>("Minimize").Click += delegate { window.WindowState = WindowState.Minimized; };
-        U<CheckBox>("Pin").Click += delegate { window.Topmost = U<CheckBox>("Pin").IsChecked == true; };
-        U<Slider>("OpacitySlider").ValueChanged += delegate { UpdateOpacity(); };
+        Element<Button>("Close").Click += delegate { window.Close(); };
+        Element<Button>("Minimize").Click += delegate { window.WindowState = WindowState.Minimized; };
+        Element<CheckBox>("Pin").Click += delegate { window.Topmost = Element<CheckBox>("Pin").IsChecked == true; };
+        Element<Slider>("OpacitySlider").ValueChanged += delegate { UpdateOpacity(); };
         UpdateOpacity();
-        U<Button>("Paste").Click += async delegate { await PasteImage(); };
-        U<Button>("Translate").Click += async delegate { await TranslateInput(); };
-        U<Button>("Clear").Click += delegate { Box("Input").Clear(); Box("English").Clear(); Box("Input").Focus(); Status("Cleared"); };
+        Element<Button>("Paste").Click += async delegate { await PasteImage(); };
+        Element<Button>("Translate").Click += async delegate { await TranslateInput(); };
+        Element<Button>("Clear").Click += delegate { Box("Input").Clear(); Box("English").Clear(); Box("Input").Focus(); Status("Cleared"); };
         Box("Input").TextChanged += delegate { revision++; Box("English").Clear(); };
-        U<Button>("CopyEnglish").Click += delegate { Copy(Box("English").Text); };
-        U<Button>("CopyTurkish").Click += delegate { Copy(Box("Turkish").Text); };
+        Element<Button>("CopyEnglish").Click += delegate { Copy(Box("English").Text); };
+        Element<Button>("CopyTurkish").Click += delegate { Copy(Box("Turkish").Text); };
         Picker("AppLanguage").SelectionChanged += delegate { UpdateLanguage(); };
         // A new source invalidates both the recognized text and its translation. A new target
         // invalidates only the translation.
@@ -146,25 +146,25 @@ public sealed class OverlayApp {
             { "ImageHintText", "ImageHint" }, { "CaptureHint", "CaptureHint" }, { "Privacy", "Privacy" },
             { "ImageSourceLabel", "Source" }, { "TextSourceLabel", "Source" },
             { "ImageTargetLabel", "Target" }, { "TextTargetLabel", "Target" }
-        }) U<TextBlock>(item.Key).Text = Text(item.Value);
+        }) Element<TextBlock>(item.Key).Text = Text(item.Value);
         // The title is rebuilt on every language change, so the version is never appended twice.
         string version = " · v" + Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
-        window.Title += version; U<TextBlock>("AppTitle").Text += version;
-        U<CheckBox>("Pin").Content = Text("Pin");
-        U<Button>("Paste").Content = Text("Paste"); U<Button>("Translate").Content = Text("Translate");
-        U<Button>("CopyTurkish").Content = Text("Copy"); U<Button>("CopyEnglish").Content = Text("Copy");
-        U<Expander>("RecognizedExpander").Header = Text("Recognized");
+        window.Title += version; Element<TextBlock>("AppTitle").Text += version;
+        Element<CheckBox>("Pin").Content = Text("Pin");
+        Element<Button>("Paste").Content = Text("Paste"); Element<Button>("Translate").Content = Text("Translate");
+        Element<Button>("CopyTurkish").Content = Text("Copy"); Element<Button>("CopyEnglish").Content = Text("Copy");
+        Element<Expander>("RecognizedExpander").Header = Text("Recognized");
         Box("Recognized").Tag = Text("SourceHint"); Box("Turkish").Tag = Text("OutputHint");
         Box("English").Tag = Text("OutputHint"); Box("Input").Tag = Text("InputHint");
         foreach (string name in new[] { "Clear", "Minimize", "Close" }) ui[name].ToolTip = Text(name);
-        U<Slider>("OpacitySlider").ToolTip = Text("Opacity");
+        Element<Slider>("OpacitySlider").ToolTip = Text("Opacity");
         Status("Ready");
     }
     void UpdateOpacity() {
         // Only the background alpha follows the slider, so content stays opaque. For example, 0.65
         // × 255 = 165.75, truncated to 165.
-        U<Border>("PanelSurface").Background = new SolidColorBrush(Color.FromArgb(
-            (byte)(255 * U<Slider>("OpacitySlider").Value), 16, 24, 39));
+        Element<Border>("PanelSurface").Background = new SolidColorBrush(Color.FromArgb(
+            (byte)(255 * Element<Slider>("OpacitySlider").Value), 16, 24, 39));
     }
     /// <summary>
     /// Disables the pickers so the languages captured at the start of a job stay valid until it
@@ -186,7 +186,7 @@ public sealed class OverlayApp {
         try {
             if (!Clipboard.ContainsImage()) { Status("NoImage"); return; }
             var image = Clipboard.GetImage();
-            U<Image>("Preview").Source = image;
+            Element<Image>("Preview").Source = image;
             ui["ImageHint"].Visibility = Visibility.Collapsed;
             Box("Recognized").Clear(); Box("Turkish").Clear();
             // The WinRT OCR path opens a StorageFile, so the pasted bitmap is saved as a temporary
@@ -205,7 +205,7 @@ public sealed class OverlayApp {
             Box("Turkish").Text = await TranslateText(recognized, source, target, lifetime.Token);
             if (closed) return;
             Status(source == target ? "SameLanguage" : "Done");
-            if (ocrFallback != null) U<TextBlock>("Status").Text += " " + ocrFallback;
+            if (ocrFallback != null) Element<TextBlock>("Status").Text += " " + ocrFallback;
         } catch (OperationCanceledException) {
             // The HttpClient timeout surfaces as a cancellation exception, hence the fixed
             // two-language message. Cancellation on close is silent because closed is already set.
@@ -376,9 +376,9 @@ public sealed class OverlayApp {
             window.Left = Clamp(settings.Left, SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenLeft + Math.Max(0, SystemParameters.VirtualScreenWidth - window.Width));
             // Keeps at least 80 units of the window's top on screen, whatever its height.
             window.Top = Clamp(settings.Top, SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenTop + Math.Max(0, SystemParameters.VirtualScreenHeight - 80));
-            U<CheckBox>("Pin").IsChecked = settings.Pin; window.Topmost = settings.Pin;
+            Element<CheckBox>("Pin").IsChecked = settings.Pin; window.Topmost = settings.Pin;
             // An opacity of 0 is treated as unset and becomes 0.65.
-            U<Slider>("OpacitySlider").Value = Clamp(settings.BackgroundOpacity == 0 ? .65 : settings.BackgroundOpacity, .1, .95);
+            Element<Slider>("OpacitySlider").Value = Clamp(settings.BackgroundOpacity == 0 ? .65 : settings.BackgroundOpacity, .1, .95);
             // Unknown or null codes fall back to the given default.
             Select("AppLanguage", settings.AppLanguage, "tr"); Select("ImageSource", settings.ImageSource, "en"); Select("ImageTarget", settings.ImageTarget, "tr");
             Select("TextSource", settings.TextSource, "tr"); Select("TextTarget", settings.TextTarget, "en");
@@ -388,7 +388,7 @@ public sealed class OverlayApp {
         try {
             Directory.CreateDirectory(Path.GetDirectoryName(settingsPath));
             var settings = new WindowSettings { Left = window.Left, Top = window.Top, Width = window.Width, Height = window.Height,
-                Pin = window.Topmost, BackgroundOpacity = U<Slider>("OpacitySlider").Value,
+                Pin = window.Topmost, BackgroundOpacity = Element<Slider>("OpacitySlider").Value,
                 AppLanguage = Code("AppLanguage"), ImageSource = Code("ImageSource"), ImageTarget = Code("ImageTarget"),
                 TextSource = Code("TextSource"), TextTarget = Code("TextTarget") };
             // Writes a temporary file first so an interrupted write cannot truncate the existing
@@ -405,7 +405,7 @@ public sealed class OverlayApp {
         try {
             foreach (string language in Codes) {
                 Select("AppLanguage", language, "tr"); window.UpdateLayout();
-                if (U<TextBlock>("ScreenTitle").Text != locales[language]["Screen"] ||
+                if (Element<TextBlock>("ScreenTitle").Text != locales[language]["Screen"] ||
                     Box("Input").Tag.ToString() != locales[language]["InputHint"]) throw new Exception("UI locale: " + language);
                 foreach (string name in new[] { "ImageSource", "ImageTarget", "TextSource", "TextTarget" }) {
                     Select(name, language, "tr");
@@ -426,7 +426,7 @@ public sealed class OverlayApp {
             var chunks = Chunks(string.Join(" ", Enumerable.Repeat("Türkçe", 200)));
             if (chunks.Count < 2 || chunks.Any(p => Encoding.UTF8.GetByteCount(p) > 480)) throw new Exception("Chunk limit");
             results.Add("UTF-8 service chunk limit");
-            U<Expander>("RecognizedExpander").IsExpanded = true;
+            Element<Expander>("RecognizedExpander").IsExpanded = true;
             Box("Recognized").Text = "Describe your ideal element";
             window.UpdateLayout();
             if (Box("Recognized").ActualHeight < 64 || !window.AllowsTransparency) throw new Exception("Layout");
