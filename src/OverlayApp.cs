@@ -342,15 +342,15 @@ public sealed class OverlayApp {
         // file. The retries use the engine chosen above.
         if (string.IsNullOrWhiteSpace(best)) {
             string file = Path.Combine(Path.GetTempPath(), "overlay-ocr-" + Guid.NewGuid() + ".png");
-            int bestSpaces = 0;
+            int bestWords = 0;
             try {
                 foreach (int threshold in new[] { -1, 160, 190, 215 }) {
                     await Task.Run(() => OcrImage.Prepare(path, file, threshold), token);
                     string fallback = await OcrFile(file, engine, token);
-                    int spaces = Regex.Matches(fallback, @"\b\p{L}{2,}\b").Count;
+                    int words = Regex.Matches(fallback, @"\b\p{L}{2,}\b").Count;
                     // Strictly greater, so if every pass finds no two-letter word the result stays
                     // empty and NoText is thrown.
-                    if (spaces > bestSpaces) { best = fallback; bestSpaces = spaces; }
+                    if (words > bestWords) { best = fallback; bestWords = words; }
                 }
             } finally { try { File.Delete(file); } catch { } }
         }
