@@ -95,8 +95,8 @@ public sealed class OverlayApp {
             // Walks up from the clicked element to the title bar. A press on any button inside it
             // must not start a drag.
             for (var hit = e.OriginalSource as DependencyObject;
-                 hit != null && hit != (DependencyObject)ui["TitleBar"];
-                 hit = System.Windows.Media.VisualTreeHelper.GetParent(hit)) {
+                 hit != null && hit != ui["TitleBar"];
+                 hit = VisualTreeHelper.GetParent(hit)) {
                 if (hit is System.Windows.Controls.Primitives.ButtonBase) return;
             }
             // DragMove throws unless the left button is down.
@@ -479,7 +479,7 @@ public sealed class OverlayApp {
     public static void Main(string[] args) {
         try {
             // TLS 1.2 must be enabled explicitly for the HTTPS service on this framework.
-            ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             var application = new Application();
             // "--self-test" must be the first argument. An optional second argument gives the
             // report path.
